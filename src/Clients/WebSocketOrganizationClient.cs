@@ -59,7 +59,7 @@ public class WebSocketOrganizationClient : IWebSocketClient
     private void UpdateEvent(object? message)
     {
         _cache.Remove(CacheKey);
-        _client.GetOrganization(_config.TerminalId);
+        _organizationObserver.OnNext(_client.GetOrganization(_config.TerminalId));
     }
 
     private delegate void EventHandler(object? message);

@@ -150,5 +150,41 @@ namespace Clients.Ixtano.Tests
             Assert.False(failed.IsSuccessful);
             Assert.Null(cache.Get<RestResponse<SettingData>>("failed"));
         }
+
+        [Fact]
+        public async Task WebSocket_HandsTheChangedOrganizationToSubscribers()
+        {
+            var cache = NewCache();
+            var client = new WebSocketOrganizationClient(new OrganizationClient(Config(), Logger.None, cache), cache, Logger.None, Config());
+            var received = new TaskCompletionSource<OrganizationDto>();
+            client.GetChangeOrganizationSetting().Subscribe(organization => received.TrySetResult(organization));
+            client.Start();
+
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Add("Authorization", "Bearer organization-token");
+            var change = $"{{\"iikoId\":\"{TerminalId}\",\"name\":\"Changed\",\"dineInFiscalTimes\":{{\"monday\":[\"08:00-20:00\"]}}}}";
+            for (var attempt = 0; attempt < 50 && !received.Task.IsCompleted; attempt++)
+            {
+                (await http.PutAsync($"{_url}/api/v1/organizations/{TerminalId}", new StringContent(change, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                await Task.WhenAny(received.Task, Task.Delay(200));
+            }
+
+            var changed = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal("Changed", changed.Name);
+            Assert.Equal(new[] { "08:00-20:00" }, changed.DineInFiscalTimes.Monday);
+        }
+
+        [Fact]
+        public async Task WebSocket_FailedStartGoesToOnError()
+        {
+            var cache = NewCache();
+            var client = new WebSocketOrganizationClient(new OrganizationClient(Config("wrong"), Logger.None, cache), cache, Logger.None, Config("wrong"));
+            var failed = new TaskCompletionSource<Exception>();
+            client.GetChangeOrganizationSetting().Subscribe(_ => { }, error => failed.TrySetResult(error));
+
+            client.Start();
+
+            Assert.NotNull(await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
     }
 }
