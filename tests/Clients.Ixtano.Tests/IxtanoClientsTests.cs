@@ -32,9 +32,10 @@ namespace Clients.Ixtano.Tests
         private readonly IxtanoServer _server = new(new[] { "--urls", "http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "data.json") });
         private string _url;
 
-        public Task InitializeAsync()
+        public async Task InitializeAsync()
         {
-            return _server.App.StartAsync().ContinueWith(_ => _url = _server.App.Urls.First());
+            await _server.App.StartAsync();
+            _url = _server.App.Urls.First();
         }
 
         public Task DisposeAsync()
