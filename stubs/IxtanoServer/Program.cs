@@ -1,6 +1,6 @@
 // Stand-in for the Ixtano menu and organization services, for running this library here; not the real service.
 // It serves, from a JSON data file held in memory, only what Clients.Ixtano calls, and a Pusher-protocol WebSocket.
-// Start: dotnet run --project stubs/IxtanoServer -- --urls http://127.0.0.1:5080 stubs/IxtanoServer/data.json
+// Start: dotnet run --project stubs/IxtanoServer -- --urls http://127.0.0.1:5080 data.json (the data path is relative to stubs/IxtanoServer)
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
