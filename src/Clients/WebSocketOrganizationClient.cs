@@ -130,7 +130,10 @@ public class WebSocketOrganizationClient : IWebSocketClient
             _logger?.Information("Соединение с сервером было успешно остановлено");
         }
 
-        _organizationObserver.OnCompleted();
+        if (info.Type is DisconnectionType.Exit or DisconnectionType.ByUser)
+        {
+            _organizationObserver.OnCompleted();
+        }
     }
 
     private void ReadResponseMessage(ResponseMessage msg)

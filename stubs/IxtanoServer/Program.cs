@@ -110,6 +110,18 @@ public sealed class IxtanoServer
     }
 
     /// <summary>
+    /// Оборвать все WebSocket-соединения, как при потере связи
+    /// </summary>
+    public void DropConnections()
+    {
+        foreach (var subscriber in _subscribers.Keys)
+        {
+            _subscribers.TryRemove(subscriber, out _);
+            subscriber.Socket.Abort();
+        }
+    }
+
+    /// <summary>
     /// Ответ службы: {"success":true,"status":200,"data":...}; строка отдаётся как {"value":...}
     /// </summary>
     private IResult Success(object? data)
@@ -163,6 +175,8 @@ public sealed class IxtanoServer
         private readonly SemaphoreSlim _sending = new(1, 1);
 
         public ConcurrentBag<string> Channels { get; } = new();
+
+        public WebSocket Socket => socket;
 
         public async Task Send(JsonObject message)
         {

@@ -158,21 +158,39 @@ namespace Clients.Ixtano.Tests
             var cache = NewCache();
             var client = new WebSocketOrganizationClient(new OrganizationClient(Config(), Logger.None, cache), cache, Logger.None, Config());
             var received = new TaskCompletionSource<OrganizationDto>();
-            client.GetChangeOrganizationSetting().Subscribe(organization => received.TrySetResult(organization));
+            string expected = null;
+            client.GetChangeOrganizationSetting().Subscribe(organization =>
+            {
+                if (organization.Name == expected)
+                {
+                    received.TrySetResult(organization);
+                }
+            });
             client.Start();
 
             using var http = new HttpClient();
             http.DefaultRequestHeaders.Add("Authorization", "Bearer organization-token");
-            var change = $"{{\"iikoId\":\"{TerminalId}\",\"name\":\"Changed\",\"dineInFiscalTimes\":{{\"monday\":[\"08:00-20:00\"]}}}}";
-            for (var attempt = 0; attempt < 50 && !received.Task.IsCompleted; attempt++)
+            async Task<OrganizationDto> Change(string name)
             {
-                (await http.PutAsync($"{_url}/api/v1/organizations/{TerminalId}", new StringContent(change, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-                await Task.WhenAny(received.Task, Task.Delay(200));
+                expected = name;
+                received = new TaskCompletionSource<OrganizationDto>();
+                var change = $"{{\"iikoId\":\"{TerminalId}\",\"name\":\"{name}\",\"dineInFiscalTimes\":{{\"monday\":[\"08:00-20:00\"]}}}}";
+                for (var attempt = 0; attempt < 50 && !received.Task.IsCompleted; attempt++)
+                {
+                    (await http.PutAsync($"{_url}/api/v1/organizations/{TerminalId}", new StringContent(change, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                    await Task.WhenAny(received.Task, Task.Delay(200));
+                }
+
+                return await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
             }
 
-            var changed = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            var changed = await Change("Changed");
             Assert.Equal("Changed", changed.Name);
             Assert.Equal(new[] { "08:00-20:00" }, changed.DineInFiscalTimes.Monday);
+
+            // после обрыва связи клиент переподключается, и изменения снова доходят до подписчиков
+            _server.DropConnections();
+            Assert.Equal("Reconnected", (await Change("Reconnected")).Name);
         }
 
         [Fact]
