@@ -157,7 +157,7 @@ namespace Clients.Ixtano.Tests
         {
             var cache = NewCache();
             var client = new WebSocketOrganizationClient(new OrganizationClient(Config(), Logger.None, cache), cache, Logger.None, Config());
-            var received = new TaskCompletionSource<OrganizationDto>();
+            TaskCompletionSource<OrganizationDto> received = null;
             string expected = null;
             client.GetChangeOrganizationSetting().Subscribe(organization =>
             {
