@@ -8,8 +8,6 @@ namespace Clients.Ixtano.Base
 {
     public class Authenticator : IAuthenticator
     {
-        #region ' Snippet1 '
-
         private readonly string _token;
         private readonly ILogger _logger;
 
@@ -38,6 +36,5 @@ namespace Clients.Ixtano.Base
                 return default;
             }
         }
-        #endregion
     }
 }

@@ -9,8 +9,6 @@ namespace Clients.Ixtano.Base
 {
     public abstract class BaseClient
     {
-        #region ' Snippet1' 
-
         public RestClient RestClient { get; set; }
 
         /// <summary>
@@ -51,7 +49,5 @@ namespace Clients.Ixtano.Base
 
             AppCache = appCache ?? new CachingService();
         }
-
-        #endregion
     }
 }

@@ -6,8 +6,6 @@ namespace Clients.Ixtano.Interfaces
 {
     public interface IMenuItemsClient
     {
-        #region ' Snippet1 ' 
-
         IEnumerable<ProductDto> GetMenuItems();
 
         ProductDto GetProduct(Guid productId);
@@ -15,7 +13,5 @@ namespace Clients.Ixtano.Interfaces
         IEnumerable<ProductDto> GetProduct(List<Guid> productIds);
 
         bool SaveFiscalCheque(Guid orderId, string chequeUrl);
-
-        #endregion
     }
 }

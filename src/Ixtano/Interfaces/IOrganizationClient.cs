@@ -5,8 +5,6 @@ namespace Clients.Ixtano.Interfaces
 {
     public interface IOrganizationClient
     {
-        #region ' Snippet1 ' 
-
         /// <summary>
         /// получить настройки ресторана(ID терминала последовательно на Организации)
         /// </summary>
@@ -27,7 +25,5 @@ namespace Clients.Ixtano.Interfaces
         /// получить настройки ресторана
         /// </summary>
         OrganizationDto GetOrganization();
-
-        #endregion
     }
 }

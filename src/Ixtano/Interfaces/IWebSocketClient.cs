@@ -5,14 +5,10 @@ namespace Clients.Ixtano.Interfaces
 {
     public interface IWebSocketClient
     {
-        #region ' Snippet 1 '
-
         /// <summary>
         /// Обновить статус
         /// </summary>
         ISubject<OrganizationDto> GetChangeOrganizationSetting();
-
-        #endregion
 
         void Start();
     }
