@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using LazyCache;
 using Polly;
@@ -32,7 +31,7 @@ namespace Clients.Ixtano.Extensions
                 var responseData = new
                 {
                     stopwatch.Elapsed,
-                    StatusCode = (HttpStatusCode?)response?.StatusCode,
+                    response?.StatusCode,
                     response?.Content,
                     response?.ErrorMessage,
                     response?.ResponseUri
@@ -92,9 +91,7 @@ namespace Clients.Ixtano.Extensions
             }
             catch (Exception exception)
             {
-                var res = new RestResponse<T?> { ErrorException = exception, ErrorMessage = exception.Message };
-                response = res;
-                return res;
+                return response = new RestResponse<T?> { ErrorException = exception, ErrorMessage = exception.Message };
             }
             finally
             {
@@ -131,9 +128,7 @@ namespace Clients.Ixtano.Extensions
             }
             catch (Exception exception)
             {
-                var res = new RestResponse { ErrorException = exception, ErrorMessage = exception.Message };
-                response = res;
-                return res;
+                return response = new RestResponse { ErrorException = exception, ErrorMessage = exception.Message };
             }
             finally
             {
